@@ -160,6 +160,7 @@ public partial class RecordingViewerWindow : Window
             else
             {
                 VideoPlayer.Source = new Uri(recording.FilePath);
+                VideoPlayer.Play();
             }
         }
         catch (Exception exception)
