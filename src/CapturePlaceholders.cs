@@ -1,6 +1,5 @@
 using System.IO;
 using System.Windows;
-using System.Windows.Media.Imaging;
 
 namespace BetterScreenShot;
 
@@ -12,11 +11,6 @@ internal sealed class ScreenshotToastWindow : Window
 {
     internal static void HideCurrent() { }
     internal static void RestoreCurrent() { }
-}
-
-internal sealed class ScreenshotViewerWindow : Window
-{
-    internal ScreenshotViewerWindow(TemporaryScreenshot image, BitmapSource source, ScreenshotToastWindow? toast) { }
 }
 
 internal sealed class ScrollingStitcher
