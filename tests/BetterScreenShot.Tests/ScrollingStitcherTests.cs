@@ -33,6 +33,25 @@ public sealed class ScrollingStitcherTests
     }
 
     [Fact]
+    public void RowsThatStayInPlaceAtTheBottomAreKeptOnceBelowTheNewRows()
+    {
+        var stitcher = new ScrollingStitcher(Width, FrameHeight);
+        foreach (var first in new[] { 0, 4 })
+        {
+            var frame = Frame(first, FrameHeight);
+            Array.Fill(frame, (byte)250, Width * 4 * (FrameHeight - 2), Width * 4 * 2);
+            Assert.True(stitcher.Add(frame, Width * 4));
+        }
+
+        Assert.Equal(14, stitcher.Height);
+        var row = new byte[Width * 4];
+        stitcher.CopyRow(11, row);
+        Assert.Equal(Frame(11, 1), row);
+        stitcher.CopyRow(13, row);
+        Assert.All(row, value => Assert.Equal(250, value));
+    }
+
+    [Fact]
     public void WrittenPngDecodesToTheStitchedPixels()
     {
         var stitcher = Stitch(0, 4);
