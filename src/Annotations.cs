@@ -19,8 +19,8 @@ internal sealed class ImageAnnotation
 	/// </summary>
 	public int SketchSeed { get; init; } = Random.Shared.Next();
 	/// <summary>
-	/// Operator precedence makes the count check apply only to NumberedArrow; Arrow and Line report
-	/// true even with fewer than two points.
+	/// The `is` pattern takes only the `or` list, so the count check applies to Arrow, Line and
+	/// NumberedArrow alike: none of them can bend with fewer than two points.
 	/// </summary>
 	public bool CanBend => Tool is AnnotationTool.Arrow or AnnotationTool.Line or AnnotationTool.NumberedArrow && Points.Count >= 2;
 	/// <summary>
