@@ -401,9 +401,10 @@ public partial class ScreenshotViewerWindow : Window
     private void Delete_Click(object sender, RoutedEventArgs e)
     {
         if (!AppDialog.ConfirmDelete(this, imported)) return;
+        // The toast disposes the screenshot once this window has closed too. A toast that a newer
+        // capture replaced has closed already and has no presentation source left.
+        if (toast != null && PresentationSource.FromVisual(toast) != null) toast.Close();
         Close();
-        // The toast disposes the screenshot as it closes.
-        toast?.Close();
     }
 
     private void Extract_Click(object sender, RoutedEventArgs e) => ExtractText();
