@@ -82,8 +82,10 @@ internal static class EditorSettingsService
                 settings.Editor.ValidationError() == null)
                 return settings;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        catch (Exception)
         {
+            // A file edited by hand can fail in more ways than the parser reports, for example a
+            // null ToolKeys in ValidationError; each gives the defaults.
         }
         return new StoredSettings(StoredSettings.DefaultCapture, new EditorSettings());
     }

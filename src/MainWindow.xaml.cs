@@ -131,7 +131,11 @@ internal sealed partial class MainWindow : Window
             if (area is { } bounds)
             {
                 await Task.Delay(HideDelay);
-                shot = kind == CaptureKind.Scrolling ? await ScrollingCapture.RunAsync(bounds) : ScreenshotCaptureService.Capture(bounds);
+                // The capture runs off the UI thread, which also answers the Win+Shift+S hook:
+                // Windows drops a low-level hook that keeps it waiting too long.
+                shot = kind == CaptureKind.Scrolling
+                    ? await Task.Run(() => ScrollingCapture.RunAsync(bounds))
+                    : await Task.Run(() => ScreenshotCaptureService.Capture(bounds));
             }
         }
         catch (Exception exception)
