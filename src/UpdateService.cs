@@ -9,7 +9,7 @@ namespace BetterScreenShot;
 /// </summary>
 internal sealed class UpdateService(HttpClient http, Uri manifestUrl)
 {
-    internal static readonly TimeSpan ManualCheckInterval = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan ManualCheckInterval = TimeSpan.FromMinutes(1);
 
     public static Version CurrentVersion { get; } = typeof(UpdateService).Assembly.GetName().Version ?? new Version(1, 0, 0);
 
