@@ -8,9 +8,11 @@ internal static class ImageClipboardService
 {
 	internal static async Task<DataObject> CreateDataObjectAsync(BitmapSource image)
 	{
-		// Encoding runs off the calling thread; the DataObject itself is built back on the
-		// caller's context.
-		var png = await Task.Run(() => EncodePng(image));
+		// Encoding runs off the calling thread, on a frozen copy when the image is not frozen,
+		// since only a frozen bitmap can be read there; the DataObject itself is built back on
+		// the caller's context.
+		var readable = image is { IsFrozen: false } ? (BitmapSource)image.GetAsFrozen() : image;
+		var png = await Task.Run(() => EncodePng(readable));
 		return CreateDataObject(image, png);
 	}
 
