@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Microsoft.Win32;
 
 namespace BetterScreenShot;
 
@@ -101,7 +100,6 @@ public partial class ScreenshotViewerWindow : Window
         Closing += ScreenshotViewerWindow_Closing;
         Closed += ScreenshotViewerWindow_Closed;
         ThemePreferenceService.Changed += ThemePreference_Changed;
-        SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
     }
 
     private enum Drag
@@ -126,12 +124,6 @@ public partial class ScreenshotViewerWindow : Window
     /// Theme events may arrive on another thread, so the update is marshalled to the dispatcher.
     /// </summary>
     private void ThemePreference_Changed() => Dispatcher.BeginInvoke(ApplyTheme);
-
-    private void SystemEvents_UserPreferenceChanged(object? sender, UserPreferenceChangedEventArgs e)
-    {
-        if (e.Category is UserPreferenceCategory.Color or UserPreferenceCategory.General or UserPreferenceCategory.VisualStyle)
-            ThemePreference_Changed();
-    }
 
     private void SelectTool(AnnotationTool selected)
     {
@@ -454,13 +446,12 @@ public partial class ScreenshotViewerWindow : Window
     }
 
     /// <summary>
-    /// Closing unsubscribes the static events so the window can be collected.
+    /// Closing unsubscribes the static theme event so the window can be collected.
     /// </summary>
     private void ScreenshotViewerWindow_Closed(object? sender, EventArgs e)
     {
         isClosed = true;
         ThemePreferenceService.Changed -= ThemePreference_Changed;
-        SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged;
         // An import belongs to this window; a capture belongs to its toast, which disposes it.
         if (toast is null) image.Dispose();
     }
