@@ -121,7 +121,7 @@ internal sealed partial class MainWindow : Window
     {
         if (capturing) return;
         capturing = true;
-        (string FilePath, BitmapSource FilterSource)? shot = null;
+        (string FilePath, BitmapSource Preview)? shot = null;
         Exception? failure = null;
         ScreenshotToastWindow.HideCurrent();
         Hide();
@@ -145,7 +145,7 @@ internal sealed partial class MainWindow : Window
         Show();
         capturing = false;
         if (shot is { } capture)
-            ScreenshotToastWindow.ShowCapture(capture.FilePath, capture.FilterSource);
+            ScreenshotToastWindow.ShowCapture(capture.FilePath, capture.Preview);
         else
             ScreenshotToastWindow.RestoreCurrent();
         if (failure != null)

@@ -10,7 +10,7 @@ namespace BetterScreenShot;
 
 internal static class ScreenshotCaptureService
 {
-    public static (string FilePath, BitmapSource FilterSource) Capture(System.Drawing.Rectangle bounds)
+    public static (string FilePath, BitmapSource Preview) Capture(System.Drawing.Rectangle bounds)
     {
         if (bounds.Width <= 0 || bounds.Height <= 0)
             throw new ArgumentOutOfRangeException(nameof(bounds), "Capture dimensions must be positive.");
@@ -27,7 +27,7 @@ internal static class ScreenshotCaptureService
     /// The preview is copied from the locked bits and frozen so it can be used on any thread after
     /// the bitmap is unlocked and disposed.
     /// </summary>
-    internal static (string FilePath, BitmapSource FilterSource) SaveCapture(Bitmap bitmap)
+    internal static (string FilePath, BitmapSource Preview) SaveCapture(Bitmap bitmap)
     {
         var bits = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
             ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
@@ -46,7 +46,7 @@ internal static class ScreenshotCaptureService
         return (path, preview);
     }
 
-    internal static (string FilePath, BitmapSource FilterSource) SaveScrollingCapture(ScrollingStitcher stitcher)
+    internal static (string FilePath, BitmapSource Preview) SaveScrollingCapture(ScrollingStitcher stitcher)
     {
         string path = NewTemporaryFilePath();
         try

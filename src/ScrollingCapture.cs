@@ -18,7 +18,7 @@ internal static class ScrollingCapture
     // Long enough for smooth scrolling in browsers to settle before the next frame is taken.
     private static readonly TimeSpan ScrollDelay = TimeSpan.FromMilliseconds(350);
 
-    internal static async Task<(string FilePath, BitmapSource FilterSource)> RunAsync(Rectangle area)
+    internal static async Task<(string FilePath, BitmapSource Preview)> RunAsync(Rectangle area)
     {
         var stitcher = new ScrollingStitcher(area.Width, area.Height);
         stitcher.Add(Grab(area), area.Width * 4);
