@@ -63,9 +63,9 @@ static class TextExtractionService {
         // Recognize the first language first. Its word heights tell whether the
         // page contains small text; only then is the image upscaled.
         var primaryCode = codes[0];
-        var english = RecognizePrepared(primaryCode, 1);
-        results.Add(english);
-        var heights = english.Words.Select(word => word.Bounds.Height).Order().ToArray();
+        var primaryResult = RecognizePrepared(primaryCode, 1);
+        results.Add(primaryResult);
+        var heights = primaryResult.Words.Select(word => word.Bounds.Height).Order().ToArray();
         var remainingCodes = codes.Skip(1).ToArray();
         // A median word height under 20 px, or no words at all, marks small text. The 4,000,000
         // pixel cap keeps the 2x copy, which has four times the pixels, bounded.
@@ -82,7 +82,7 @@ static class TextExtractionService {
         var recognized = new TextExtractionResult[remainingCodes.Length];
         // Parallel workers are used only on machines with at least 4 cores and only when the pass
         // is expected to be heavy. The count is half the cores, at most 4.
-        var workers = Environment.ProcessorCount >= 4 && (currentScale == 2 || english.Words.Count >= 12)
+        var workers = Environment.ProcessorCount >= 4 && (currentScale == 2 || primaryResult.Words.Count >= 12)
             ? Math.Min(4, Environment.ProcessorCount / 2)
             : 1;
         var parallelOptions = new ParallelOptions { CancellationToken = cancellationToken, MaxDegreeOfParallelism = workers };
@@ -256,7 +256,7 @@ static class TextExtractionService {
         try {
             // Bounding boxes are read through the page iterator obtained from the result iterator.
             // It is never deleted separately; only the result iterator is.
-            var level = Native.GetPageIterator(iterator);
+            var pageIterator = Native.GetPageIterator(iterator);
             var cursor = 0;
             do {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -269,7 +269,7 @@ static class TextExtractionService {
                 finally { Native.DeleteText(rawWord); }
                 // Entries with no text or with an empty or inverted box are skipped, so every word
                 // returned has a positive width and height.
-                if (word.Length == 0 || Native.GetBoundingBox(level, WordLevel,
+                if (word.Length == 0 || Native.GetBoundingBox(pageIterator, WordLevel,
                         out int left, out int top, out int right, out int bottom) == 0 || right <= left || bottom <= top) continue;
                 // Each word is located in the full text at or after the previous match, so
                 // repeated words map to successive occurrences. A word not found from the cursor
