@@ -179,9 +179,9 @@ public partial class CaptureShortcutsWindow : Window {
         if (dialog.ShowDialog(new NativeOwner(new WindowInteropHelper(this).Handle)) != System.Windows.Forms.DialogResult.OK) return;
         // The alpha channel is dropped, so custom colours are always stored as opaque #RRGGBB.
         var hex = $"#{dialog.Color.R:X2}{dialog.Color.G:X2}{dialog.Color.B:X2}";
-        var picker = DefaultColorPicker.Items.Cast<ComboBoxItem>().FirstOrDefault(option => Equals(option.Tag, hex));
-        if (picker == null) DefaultColorPicker.Items.Add(picker = new ComboBoxItem { Content = hex, Tag = hex });
-        DefaultColorPicker.SelectedItem = picker;
+        var item = DefaultColorPicker.Items.Cast<ComboBoxItem>().FirstOrDefault(option => Equals(option.Tag, hex));
+        if (item == null) DefaultColorPicker.Items.Add(item = new ComboBoxItem { Content = hex, Tag = hex });
+        DefaultColorPicker.SelectedItem = item;
     }
 
     private void ApplyTheme(AppTheme theme) {
