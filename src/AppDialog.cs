@@ -29,9 +29,9 @@ public partial class AppDialog : Window
         var isConfirmation = kind == AppDialogKind.DeleteConfirmation;
         var success = kind == AppDialogKind.Success;
         var accentColor = success ? "#10B981" : "#EF4444";
-        Resources["DialogAccentBrush"] = (SolidColorBrush)new BrushConverter().ConvertFromString(accentColor)!;
+        Resources["DialogAccentBrush"] = new BrushConverter().ConvertFromString(accentColor)!;
         // The leading 18 is an alpha byte, giving a faint tint of the same accent behind the icon.
-        Resources["DialogAccentBackgroundBrush"] = (SolidColorBrush)new BrushConverter().ConvertFromString(success ? "#1810B981" : "#18EF4444")!;
+        Resources["DialogAccentBackgroundBrush"] = new BrushConverter().ConvertFromString(success ? "#1810B981" : "#18EF4444")!;
         DialogIcon.Data = Geometry.Parse(kind switch
         {
             AppDialogKind.DeleteConfirmation => "M10 11v6 M14 11v6 M19 6v14a2 2 0 0 1-2 2H7a2 2 0 0 1-2-2V6 M3 6h18 M8 6V4a2 2 0 0 1 2-2h4a2 2 0 0 1 2 2v2",

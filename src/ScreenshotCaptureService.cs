@@ -42,8 +42,7 @@ internal static class ScreenshotCaptureService
         {
             bitmap.UnlockBits(bits);
         }
-        string path = SaveBitmapToTemporaryFile(bitmap);
-        return (path, preview);
+        return (SaveBitmapToTemporaryFile(bitmap), preview);
     }
 
     internal static (string FilePath, BitmapSource Preview) SaveScrollingCapture(ScrollingStitcher stitcher)
